@@ -68,7 +68,7 @@ GibAndSound("2 s after it");
 UnityEngine.Object.Destroy(mine.gameObject);
 
 Time.time = 20f;
-var body = Kill("Gunshot death far from any Nutcracker", CauseOfDeath.Gunshots);
+Kill("Gunshot death far from any Nutcracker", CauseOfDeath.Gunshots);
 var head = new GameObject("SeveredHead").AddComponent<GrabbableObject>();
 var headlamp = new GameObject("Headlamp").AddComponent<GrabbableObject>();
 head.Start();
