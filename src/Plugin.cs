@@ -248,11 +248,10 @@ public class Plugin : BaseUnityPlugin
     static bool IsBloodGoreClip(UnityEngine.Object clip)
     {
         if (clip == null) return false;
-        // Matches by substring, so a clip named "BodyCrunch" lowercases to "bodycrunch" and counts
-        // as gore.
-        string nm = clip.name.ToLower();
-        return (nm.Contains("gib") || nm.Contains("gore") || nm.Contains("flesh") ||
-                nm.Contains("burst") || nm.Contains("crunch") || nm.Contains("rip") || nm.Contains("tear"));
+        // Matches only at the start of a word, so a clip named "BodyCrunch" counts as gore and
+        // "Drip" or "Trip" does not.
+        return System.Text.RegularExpressions.Regex.IsMatch(clip.name,
+            @"(?:(?<![A-Za-z])|(?<=[a-z])(?=[A-Z]))(?i:gib|gore|flesh|burst|crunch|rip|tear)");
     }
 
     /// <summary>
