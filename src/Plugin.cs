@@ -207,13 +207,13 @@ public class Plugin : BaseUnityPlugin
     }
 
     /// <summary>
-    /// Priority 800 is above Harmony's default of 400, so this prefix runs before default-priority
-    /// prefixes on KillPlayer. spawnBody is taken by ref so the original receives the changed
-    /// value.
+    /// Priority.First (800) is above Harmony's default of Priority.Normal (400), so this prefix runs
+    /// before default-priority prefixes on KillPlayer. spawnBody is taken by ref so the original
+    /// receives the changed value.
     /// </summary>
     [HarmonyPatch(typeof(PlayerControllerB), "KillPlayer")]
     [HarmonyPrefix]
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     static void SaveDeathInfo(PlayerControllerB __instance, CauseOfDeath causeOfDeath, ref bool spawnBody)
     {
         // A null player is treated as dying at the origin.
