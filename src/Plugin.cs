@@ -139,7 +139,7 @@ public class Plugin : BaseUnityPlugin
         BloodFxConfig.Save();
 
         Assembly bloodfxAsm = bloodfxInfo.Instance.GetType().Assembly;
-        var h2 = new Harmony("com.bradano.bloodvfxtweaks.hooks");
+        var hookHarmony = new Harmony("com.bradano.bloodvfxtweaks.hooks");
 
         // Scans every declared method of every type in the plugin assembly and matches lowercased
         // names by substring. Because OnlyOnAllowedGore returns bool, Harmony skips the original
@@ -154,7 +154,7 @@ public class Plugin : BaseUnityPlugin
                     mName.Contains("spawngib") || mName.Contains("triggergib") ||
                     mName.Contains("burstbody") || mName.Contains("tearlimb"))
                 {
-                    h2.Patch(method, prefix: new HarmonyMethod(typeof(Plugin), nameof(OnlyOnAllowedGore)));
+                    hookHarmony.Patch(method, prefix: new HarmonyMethod(typeof(Plugin), nameof(OnlyOnAllowedGore)));
                 }
             }
     }
