@@ -1,4 +1,4 @@
-// One short test a job, through Plugin as the host starts it, then the rules the jobs rest on.
+// Tests of the plugin, run through Plugin as the host starts it.
 // The plugin's patches and static fields are process-wide, so the host is started once and the
 // tests, all in this one class, run one at a time.
 using BepInEx;
